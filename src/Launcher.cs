@@ -47,7 +47,7 @@ static void RequirePlainDirectory(string path){if((File.GetAttributes(path)&File
 /// Rejects rooted paths, colons, and ".", ".." or empty segments. The prefix check adds a trailing
 /// separator so that a sibling such as "runtimeX" cannot pass as "runtime".
 /// </summary>
-static string Child(string root,string relative){if(Path.IsPathRooted(relative)||relative.Contains(":")||relative.Split('/','\\').Any(c=>c==".."||c=="."||c.Length==0))throw new InvalidDataException(Text("程序包路径无效","Invalid package path"));var path=Path.GetFullPath(Path.Combine(root,relative.Replace('/',Path.DirectorySeparatorChar)));if(!path.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException(Text("程序包路径越界","A package path is outside the allowed directory"));return path;}
+static string Child(string root,string relative){if(Path.IsPathRooted(relative)||relative.Contains(":")||relative.Split('/','\\').Any(c=>c==".."||c=="."||c.Length==0))throw new InvalidDataException(Text("程序包路径无效","Invalid package path"));var path=Path.GetFullPath(Path.Combine(root,relative.Replace('/',Path.DirectorySeparatorChar)));if(!path.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException(Text("程序包路径越界","A package path is outside the allowed directory"));return path;}
 /// <summary>
 /// Produces lowercase hex of 64 characters, compared exactly, so manifest hashes must be lowercase.
 /// </summary>
