@@ -25,7 +25,7 @@ if(args.Length==0){
  Exception preparationError=null;
  // Runs Prepare off the UI thread so the marquee keeps moving. Errors are kept and rethrown after
  // Run returns, and the form closes either way.
- splash.Shown+=async(sender,e)=>{try{var prepareTask=Task.Run(()=>Prepare());folder=await prepareTask;}catch(Exception exception){preparationError=exception;}splash.Close();};
+ splash.Shown+=async(sender,e)=>{try{folder=await Task.Run(()=>Prepare());}catch(Exception exception){preparationError=exception;}splash.Close();};
  Application.Run(splash);if(preparationError!=null)throw preparationError;}
 }else folder=Prepare();if(args.Length==2&&(args[0]=="--verify-portable"||args[0]=="--diagnose-usb"||args[0]=="--verify-preview"))args[1]=Path.GetFullPath(args[1]);using(var p=Process.Start(new ProcessStartInfo{FileName=Path.Combine(folder,"RENLEVEX.exe"),WorkingDirectory=folder,Arguments=String.Join(" ",args.Select(Quote)),UseShellExecute=false})){p.WaitForExit();return p.ExitCode;}}
 catch(Exception e){string message=Text("启动失败：","Startup failed: ")+e.Message+Text("\n\n请关闭已运行的 RENLEVEX 后重试，并确认本机磁盘有足够空间。","\n\nClose any running RENLEVEX windows and retry. Check that enough disk space is available.");if(args.Length==0)MessageBox.Show(message,"RENLEVEX",MessageBoxButtons.OK,MessageBoxIcon.Error);else Console.Error.WriteLine(message);return 1;}
